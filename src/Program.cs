@@ -91,7 +91,8 @@ namespace LocalWebLaunch
             // Next's upper bound is exclusive, so the port falls between 10000 and 19999.
             Process webServerProcess = new Process();
             webServerProcess.StartInfo.FileName = webServerPath;
-            webServerProcess.StartInfo.Arguments = string.Format("/path:\"{0}\" /port:{1}", root, port);
+            // Backslashes that end the root are doubled so that they don't escape the closing quote.
+            webServerProcess.StartInfo.Arguments = string.Format("/path:\"{0}{1}\" /port:{2}", root, new string('\\', root.Length - root.TrimEnd('\\').Length), port);
             // prevent the console window from opening
             webServerProcess.StartInfo.UseShellExecute = false;
             // CreateNoWindow only takes effect when UseShellExecute is false, so both settings are

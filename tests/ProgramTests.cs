@@ -152,6 +152,10 @@ namespace LocalWebLaunch.Tests
             // A page in a subfolder gives forward slashes and no doubled slash.
             lines = Launch(folder, "<p>sub page</p>", "sub/page.html", "/root:site");
             Assert.Contains(string.Format("Launching browser: http://localhost:{0}/sub/page.html", Port(lines)), lines);
+            // A root ending with a backslash reaches the server whole, and its port with it.
+            Directory.CreateDirectory(Path.Combine(folder, "back\\"));
+            File.WriteAllText(Path.Combine(folder, "back\\", "index.html"), "<p>back page</p>\n");
+            Launch(folder, "<p>back page</p>", "index.html", "/root:back\\");
         }
     }
 }
